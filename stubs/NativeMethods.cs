@@ -44,7 +44,8 @@ namespace LanmeLio.SleepDrain
         public static uint PowerReadFriendlyName(IntPtr rootPowerKey, ref Guid schemeGuid,
             IntPtr subGroupGuid, IntPtr settingGuid, byte[] buffer, ref uint bufferSize)
         {
-            string name = IsScheme(schemeGuid) ? StandInMachine.Get("SchemeName") : null;
+            var values = StandInMachine.Read();
+            string name = IsScheme(values, schemeGuid) ? StandInMachine.Get(values, "SchemeName") : null;
             if (name == null) return ErrorFileNotFound;
             byte[] text = Encoding.Unicode.GetBytes(name + "\0");
             bool fits = buffer != null && bufferSize >= text.Length;
@@ -71,16 +72,18 @@ namespace LanmeLio.SleepDrain
             return IntPtr.Zero;
         }
 
-        static bool IsScheme(Guid scheme)
+        // Whether the machine has values and scheme is its active plan.
+        static bool IsScheme(Dictionary<string, string> values, Guid scheme)
         {
             Guid active;
-            return Guid.TryParse(StandInMachine.Get("Scheme") ?? "", out active) && active == scheme;
+            return Guid.TryParse(StandInMachine.Get(values, "Scheme") ?? "", out active) && active == scheme;
         }
 
         static uint ReadValue(string power, Guid scheme, Guid subgroup, Guid setting, out uint value)
         {
             value = 0;
-            string text = IsScheme(scheme) ? StandInMachine.Get(power + " " + subgroup.ToString("D") + " " + setting.ToString("D")) : null;
+            var values = StandInMachine.Read();
+            string text = IsScheme(values, scheme) ? StandInMachine.Get(values, power + " " + subgroup.ToString("D") + " " + setting.ToString("D")) : null;
             return text != null && uint.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? 0 : ErrorFileNotFound;
         }
     }

@@ -18,11 +18,12 @@ namespace System.Windows.Forms
     {
         public PowerStatus()
         {
-            BatteryChargeStatus = Parse(StandInMachine.Get("BatteryChargeStatus"), BatteryChargeStatus.Unknown);
-            PowerLineStatus = Parse(StandInMachine.Get("PowerLineStatus"), PowerLineStatus.Unknown);
+            var values = StandInMachine.Read();
+            BatteryChargeStatus = Parse(StandInMachine.Get(values, "BatteryChargeStatus"), BatteryChargeStatus.Unknown);
+            PowerLineStatus = Parse(StandInMachine.Get(values, "PowerLineStatus"), PowerLineStatus.Unknown);
             float pct;
             // 255 is Windows' "unknown" percentage, which shows here as 2.55.
-            BatteryLifePercent = float.TryParse(StandInMachine.Get("BatteryLifePercent"), NumberStyles.Float,
+            BatteryLifePercent = float.TryParse(StandInMachine.Get(values, "BatteryLifePercent"), NumberStyles.Float,
                 CultureInfo.InvariantCulture, out pct) ? pct : 2.55f;
         }
 

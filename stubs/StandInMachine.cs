@@ -27,9 +27,11 @@ namespace LanmeLio.SleepDrain
             return values;
         }
 
-        public static string Get(string key)
+        public static string Get(string key) { return Get(Read(), key); }
+
+        /// <summary>The value of key among values that Read gave; null when either is missing.</summary>
+        public static string Get(Dictionary<string, string> values, string key)
         {
-            var values = Read();
             string v;
             return values != null && values.TryGetValue(key, out v) ? v : null;
         }
