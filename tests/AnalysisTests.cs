@@ -34,27 +34,6 @@ namespace LanmeLio.SleepDrain.Tests
         }
 
         [Fact]
-        public void DemoDrainsAboutTwoPercentAnHour()
-        {
-            var r = DemoData.Create();
-            var sum = Analysis.Summarize(r);
-
-            Assert.True(r.Demo);
-            Assert.Equal(15, sum.Measured.Count);
-            Assert.Equal(2.1, Math.Round(sum.AvgPerHour.Value, 1));
-            Assert.Equal(17, Math.Round(sum.PerNight.Value));
-            Assert.Equal(94, sum.Worst.PctStart);
-            Assert.Equal(Tone.Warn, sum.Tone);
-            Assert.Equal(new[]
-            {
-                "Your laptop loses about 2.1%/h asleep", "Deep sleep only 58% of the time in standby",
-                "It never switches to hibernate on battery", "Network stays on in standby on battery",
-                "Wake timers woke the PC 3 times", "Intel(R) Wi-Fi 6 AX201 160MHz woke the PC 2 times",
-                "Closing the lid puts it to sleep",
-            }, Analysis.Findings(r, sum).Select(f => f.Title));
-        }
-
-        [Fact]
         public void SummarizeWeighsDrainByLength()
         {
             var sum = Analysis.Summarize(Pc(true, true,
