@@ -78,56 +78,40 @@ namespace LanmeLio.SleepDrain.Tests
         [Fact]
         public void WindowShowsTheDrainOfThisPc()
         {
-            var texts = On(() =>
+            InWindow(w =>
             {
-                using (var w = new MainWindow(new string[0]))
-                {
-                    var drain = Show(w, "statDrain", "1.0");
-                    w.Close();
-                    return drain;
-                }
+                var texts = Show(w, "statDrain", "1.0");
+                Assert.Contains("1.0", texts);
+                Assert.Contains("Average of 1 sleep on battery · healthy: under 1%", texts);
             }, OneSleep);
-
-            Assert.Contains("1.0", texts);
-            Assert.Contains("Average of 1 sleep on battery · healthy: under 1%", texts);
         }
 
         [Fact]
         public void DemoButtonSwitchesBackAndF5ReadsThePcAgain()
         {
-            On(() =>
+            InWindow(w =>
             {
-                using (var w = new MainWindow(new string[0]))
-                {
-                    Show(w, w.Header, "battery 50%");
-                    Click(w.Header, "Demo");
-                    Show(w, "statDrain", "2.1");
-                    Click(w.Header, "My PC");
-                    Show(w, "statDrain", "1.0");
+                Show(w, w.Header, "battery 50%");
+                Click(w.Header, "Demo");
+                Show(w, "statDrain", "2.1");
+                Click(w.Header, "My PC");
+                Show(w, "statDrain", "1.0");
 
-                    File.WriteAllText("machine.txt", OnBattery.Replace("0.5", "0.42"));
-                    var f5 = Message.Create(w.Handle, 0x100, (IntPtr)Keys.F5, IntPtr.Zero);   // WM_KEYDOWN
-                    Assert.True(w.PreProcessMessage(ref f5));
-                    Show(w, w.Header, "battery 42%");
-                    w.Close();
-                    return 0;
-                }
+                File.WriteAllText("machine.txt", OnBattery.Replace("0.5", "0.42"));
+                var f5 = Message.Create(w.Handle, 0x100, (IntPtr)Keys.F5, IntPtr.Zero);   // WM_KEYDOWN
+                Assert.True(w.PreProcessMessage(ref f5));
+                Show(w, w.Header, "battery 42%");
             }, OneSleep);
         }
 
         [Fact]
         public void UnreadableLogNoticeOffersTheDemo()
         {
-            On(() =>
+            InWindow(w =>
             {
-                using (var w = new MainWindow(new string[0]))
-                {
-                    Show(w, "notice", "The Windows sleep history could not be read on this PC (The specified channel could not be found.)");
-                    Click(Field(w, "notice"), "Show demo");
-                    Show(w, "statDrain", "2.1");
-                    w.Close();
-                    return 0;
-                }
+                Show(w, "notice", "The Windows sleep history could not be read on this PC (The specified channel could not be found.)");
+                Click(Field(w, "notice"), "Show demo");
+                Show(w, "statDrain", "2.1");
             }, null);
         }
 
@@ -135,38 +119,42 @@ namespace LanmeLio.SleepDrain.Tests
         public void FailedScanOffersTryAgainAndTheDemo()
         {
             // A power capability in machine.txt that is not a number makes the whole scan throw.
-            On(() =>
+            InWindow(w =>
             {
-                using (var w = new MainWindow(new string[0]))
-                {
-                    var card = Show(w, "message", "Could not read the sleep history");
-                    Assert.Contains("Try again", card);
-                    Assert.Contains("Show demo", card);
+                var card = Show(w, "message", "Could not read the sleep history");
+                Assert.Contains("Try again", card);
+                Assert.Contains("Show demo", card);
 
-                    File.WriteAllText("machine.txt", OnBattery);
-                    Click(Field(w, "message"), "Try again");
-                    Show(w, "statDrain", "1.0");
-                    w.Close();
-                    return 0;
-                }
+                File.WriteAllText("machine.txt", OnBattery);
+                Click(Field(w, "message"), "Try again");
+                Show(w, "statDrain", "1.0");
             }, OneSleep, OnBattery + "SystemS4 = yes\n");
         }
 
         [Fact]
         public void CopyCommandCopiesTheHibernateCommand()
         {
+            InWindow(w =>
+            {
+                Show(w, "findingsCard", "Hibernate is turned off");
+                Assert.StartsWith("Copied: powercfg /hibernate on\n",
+                    Box(() => Click(Field(w, "findingsCard"), "Copy command")));
+                Assert.Equal("powercfg /hibernate on", Clipboard.GetText());
+            }, OneSleep, OnBattery + "SystemS4 = 1\nHiberFilePresent = 0\n");
+        }
+
+        // The window of this PC on a written machine (see Machine.On), closed after body.
+        static void InWindow(Action<MainWindow> body, string[] events, string machine = OnBattery)
+        {
             On(() =>
             {
                 using (var w = new MainWindow(new string[0]))
                 {
-                    Show(w, "findingsCard", "Hibernate is turned off");
-                    Assert.StartsWith("Copied: powercfg /hibernate on\n",
-                        Box(() => Click(Field(w, "findingsCard"), "Copy command")));
-                    Assert.Equal("powercfg /hibernate on", Clipboard.GetText());
+                    body(w);
                     w.Close();
                     return 0;
                 }
-            }, OneSleep, OnBattery + "SystemS4 = 1\nHiberFilePresent = 0\n");
+            }, events, machine);
         }
 
         // Shows the window and handles its messages until the card (or its field) is on it with a
