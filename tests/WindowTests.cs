@@ -31,7 +31,7 @@ namespace LanmeLio.SleepDrain.Tests
         {
             using (var w = new MainWindow(new[] { "--demo" }))
             {
-                Show(w, "sessionsCard", "Show all 17 sessions");
+                Assert.Contains("Show all 17 sessions", Show(w, "sessionsCard", "Show all 17 sessions"));
 
                 var drain = Texts(Field(w, "statDrain"));
                 Assert.Contains("2.1", drain);
