@@ -672,7 +672,8 @@ namespace LanmeLio.SleepDrain
                         // A line reading "NONE" is skipped, so that answer gives an empty list
                         // with a true result.
                         if (t.Length == 0 || t.Equals("NONE", StringComparison.OrdinalIgnoreCase)) continue;
-                        if (!devices.Contains(t)) devices.Add(Fmt.Short(t, 80));
+                        t = Fmt.Short(t, 80);
+                        if (!devices.Contains(t)) devices.Add(t);
                     }
                     return true;
                 }

@@ -490,8 +490,8 @@ namespace LanmeLio.SleepDrain
             // Counted before the cap, so the title and the "Show all" row report every session of
             // 5 min or more.
             int shown = all.Count;
-            // Ten rows by default, up to 60 once expanded.
-            int cap = showAllSessions ? 60 : 10;
+            // Ten rows by default, all of them once expanded.
+            int cap = showAllSessions ? shown : 10;
             List<Item> items = new List<Item>();
             foreach (SleepSession s in all.Take(cap))
             {
