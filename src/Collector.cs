@@ -86,7 +86,7 @@ namespace LanmeLio.SleepDrain
             error = null;
             // The query's timediff works in milliseconds, so 14 days gives 14 × 86,400,000 =
             // 1,209,600,000.
-            long ms = (long)days * 86400000L;
+            long ms = days * 86400000L;
             string query = "*[System[((Provider[@Name='Microsoft-Windows-Kernel-Power']" +
                            " and (EventID=42 or EventID=107 or EventID=506 or EventID=507))" +
                            " or (Provider[@Name='Microsoft-Windows-Power-Troubleshooter'] and EventID=1))" +
@@ -501,13 +501,13 @@ namespace LanmeLio.SleepDrain
             var pts = new List<UsagePoint>();
             // A random 8-hex-digit name keeps parallel runs from sharing one file. The finally
             // block deletes it on every path.
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
+            string path = Path.Combine(Path.GetTempPath(),
                 "lanmelio-sleepdrain-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".xml");
             try
             {
-                string exe = System.IO.Path.Combine(Environment.SystemDirectory, "powercfg.exe");
+                string exe = Path.Combine(Environment.SystemDirectory, "powercfg.exe");
                 // Without powercfg the result is an empty list and no note is added.
-                if (!System.IO.File.Exists(exe)) return pts;
+                if (!File.Exists(exe)) return pts;
                 var psi = new ProcessStartInfo(
                     exe,
                     "/batteryreport /xml /output \"" + path + "\"");
@@ -532,7 +532,7 @@ namespace LanmeLio.SleepDrain
                     }
                     p.WaitForExit();              // let the async output reads finish
                     GC.KeepAlive(o); GC.KeepAlive(e);
-                    if (p.ExitCode != 0 || !System.IO.File.Exists(path))
+                    if (p.ExitCode != 0 || !File.Exists(path))
                     {
                         notes.Add("Battery history is not available on this PC.");
                         return pts;
@@ -556,7 +556,7 @@ namespace LanmeLio.SleepDrain
             catch (UnauthorizedAccessException) { notes.Add("Battery history could not be read."); }
             catch (XmlException) { notes.Add("Battery history could not be read."); }
             catch (InvalidOperationException) { notes.Add("Battery history could not be read."); }
-            finally { try { if (System.IO.File.Exists(path)) System.IO.File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+            finally { try { if (File.Exists(path)) File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
             // Sorted by time, because FillFromUsage takes the first later entry as the end point.
             return pts.OrderBy(delegate(UsagePoint p) { return p.Time; }).ToList();
         }
@@ -640,8 +640,8 @@ namespace LanmeLio.SleepDrain
             devices = new List<string>();
             try
             {
-                string exe = System.IO.Path.Combine(Environment.SystemDirectory, "powercfg.exe");
-                if (!System.IO.File.Exists(exe)) return false;
+                string exe = Path.Combine(Environment.SystemDirectory, "powercfg.exe");
+                if (!File.Exists(exe)) return false;
                 var psi = new ProcessStartInfo(exe, "/devicequery wake_armed");
                 psi.UseShellExecute = false; psi.CreateNoWindow = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
