@@ -50,7 +50,7 @@ namespace LanmeLio.SleepDrain
 
             // ---- Battery-history file: needed only when a session lacks
             // battery readings. Skipped on machines without a battery. ----
-            if (r.HasBattery && r.Sessions.Any(delegate(SleepSession s) { return !s.HasBattery; }))
+            if (r.HasBattery && r.Sessions.Any(s => !s.HasBattery))
             {
                 var usage = ReadUsageHistory(r.Notes);
                 if (usage.Count > 0)
@@ -200,8 +200,8 @@ namespace LanmeLio.SleepDrain
             // the very end of the line is left in place.
             if (string.IsNullOrWhiteSpace(message)) return null;
             var lines = message.Replace("\r", "").Split('\n')
-                .Select(delegate(string l) { return l.Trim(); })
-                .Where(delegate(string l) { return l.Length > 0; });
+                .Select(l => l.Trim())
+                .Where(l => l.Length > 0);
             string line = lines.LastOrDefault();
             if (line == null) return null;
             int colon = line.IndexOf(':');
@@ -231,12 +231,12 @@ namespace LanmeLio.SleepDrain
                 }
             }
 
-            var starts42 = events.Where(delegate(LogEvent e) { return !e.Troubleshooter && e.Id == 42; }).ToList();
+            var starts42 = events.Where(e => !e.Troubleshooter && e.Id == 42).ToList();
 
             // Each troubleshooter record gives one classic sleep. The 42
             // closest to its SleepTime (3 min before to 1 min after) gives
             // the reason it was entered and is claimed by it.
-            foreach (var ev in events.Where(delegate(LogEvent x) { return x.Troubleshooter && x.Id == 1; }))
+            foreach (var ev in events.Where(x => x.Troubleshooter && x.Id == 1))
             {
                 DateTime? from = ev.Utc("SleepTime");
                 DateTime? to = ev.Utc("WakeTime");
@@ -261,8 +261,8 @@ namespace LanmeLio.SleepDrain
                 // The nearest 42 within [-3, +1] minutes of SleepTime is used, measured in
                 // absolute seconds. Claiming it stops the fallback loop below from building a
                 // second session from the same 42.
-                var match = starts42.Where(delegate(LogEvent x) { return x.Time >= from.Value.AddMinutes(-3) && x.Time <= from.Value.AddMinutes(1); })
-                                    .OrderBy(delegate(LogEvent x) { return Math.Abs((x.Time - from.Value).TotalSeconds); })
+                var match = starts42.Where(x => x.Time >= from.Value.AddMinutes(-3) && x.Time <= from.Value.AddMinutes(1))
+                                    .OrderBy(x => Math.Abs((x.Time - from.Value).TotalSeconds))
                                     .FirstOrDefault();
                 if (match != null)
                 {
@@ -276,19 +276,19 @@ namespace LanmeLio.SleepDrain
             // troubleshooter record. EffectiveState 5 or more = hibernate.
             // Pairs shorter than a minute, or overlapping a session already
             // found, are skipped.
-            var starts107 = events.Where(delegate(LogEvent e) { return !e.Troubleshooter && e.Id == 107; }).ToList();
-            foreach (var e in starts42.Where(delegate(LogEvent x) { return !claimed.Contains(x); }))
+            var starts107 = events.Where(e => !e.Troubleshooter && e.Id == 107).ToList();
+            foreach (var e in starts42.Where(x => !claimed.Contains(x)))
             {
                 // This takes the first 107 strictly later than the 42, relying on the list being
                 // chronological.
-                var resume = starts107.FirstOrDefault(delegate(LogEvent x) { return x.Time > e.Time; });
+                var resume = starts107.FirstOrDefault(x => x.Time > e.Time);
                 if (resume == null) continue;
                 if ((resume.Time - e.Time).TotalMinutes < 1) continue;
                 // The intervals overlap when each starts no later than the other ends, with both
                 // ends inclusive. Sessions added by this loop are already in classic, so a second
                 // 42 that reaches the same 107 is skipped.
-                if (classic.Any(delegate(SleepSession c) { return c.Start <= resume.Time && c.End >= e.Time; })) continue;
-                if (modern.Any(delegate(SleepSession c) { return c.Start <= resume.Time && c.End >= e.Time; })) continue;
+                if (classic.Any(c => c.Start <= resume.Time && c.End >= e.Time)) continue;
+                if (modern.Any(c => c.Start <= resume.Time && c.End >= e.Time)) continue;
                 // With no EffectiveState the value defaults to 4, so the session counts as Sleep.
                 long ef = e.Long("EffectiveState") ?? 4;
                 var c2 = new SleepSession();
@@ -308,7 +308,7 @@ namespace LanmeLio.SleepDrain
             {
                 // The classic session must start no more than 2 minutes before the standby starts
                 // and no later than its end. The first standby that fits takes it.
-                var m = modern.FirstOrDefault(delegate(SleepSession s) { return c.Start >= s.Start.AddMinutes(-2) && c.Start <= s.End; });
+                var m = modern.FirstOrDefault(s => c.Start >= s.Start.AddMinutes(-2) && c.Start <= s.End);
                 if (m == null) continue;
                 m.HibernatedLater = true;
                 // The classic session's wake source replaces the standby's only when it is
@@ -325,7 +325,7 @@ namespace LanmeLio.SleepDrain
 
             // The one-minute minimum is applied after merging, so a short standby that absorbed a
             // long hibernate is kept.
-            sessions.AddRange(modern.Concat(classic).Where(delegate(SleepSession s) { return s.Length.TotalMinutes >= 1; }).OrderBy(delegate(SleepSession s) { return s.Start; }));
+            sessions.AddRange(modern.Concat(classic).Where(s => s.Length.TotalMinutes >= 1).OrderBy(s => s.Start));
         }
 
         static SleepSession FromStandby(LogEvent enter, LogEvent exit)
@@ -545,7 +545,7 @@ namespace LanmeLio.SleepDrain
                 using (var xr = XmlReader.Create(path, settings))
                     doc = XDocument.Load(xr);
                 // Elements are matched by local name, ignoring case and namespace.
-                foreach (var el in doc.Descendants().Where(delegate(XElement x) { return x.Name.LocalName.Equals("UsageEntry", StringComparison.OrdinalIgnoreCase); }))
+                foreach (var el in doc.Descendants().Where(x => x.Name.LocalName.Equals("UsageEntry", StringComparison.OrdinalIgnoreCase)))
                 {
                     var u = ParseUsage(el);
                     if (u != null) pts.Add(u);
@@ -558,12 +558,12 @@ namespace LanmeLio.SleepDrain
             catch (InvalidOperationException) { notes.Add("Battery history could not be read."); }
             finally { try { if (File.Exists(path)) File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
             // Sorted by time, because FillFromUsage takes the first later entry as the end point.
-            return pts.OrderBy(delegate(UsagePoint p) { return p.Time; }).ToList();
+            return pts.OrderBy(p => p.Time).ToList();
         }
 
         static string Attr(XElement el, string name)
         {
-            var a = el.Attributes().FirstOrDefault(delegate(XAttribute x) { return x.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase); });
+            var a = el.Attributes().FirstOrDefault(x => x.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase));
             return a == null ? null : a.Value;
         }
 
@@ -617,13 +617,13 @@ namespace LanmeLio.SleepDrain
             foreach (var s in sessions)
             {
                 if (s.HasBattery) continue;
-                var start = usage.Where(delegate(UsagePoint u) { return Math.Abs((u.Time - s.Start).TotalMinutes) <= 5; })
-                                 .OrderBy(delegate(UsagePoint u) { return u.Type.Equals("Active", StringComparison.OrdinalIgnoreCase) ? 1 : 0; })
-                                 .ThenBy(delegate(UsagePoint u) { return Math.Abs((u.Time - s.Start).TotalSeconds); }).FirstOrDefault();
+                var start = usage.Where(u => Math.Abs((u.Time - s.Start).TotalMinutes) <= 5)
+                                 .OrderBy(u => u.Type.Equals("Active", StringComparison.OrdinalIgnoreCase) ? 1 : 0)
+                                 .ThenBy(u => Math.Abs((u.Time - s.Start).TotalSeconds)).FirstOrDefault();
                 if (start == null) continue;
                 // The end point must be strictly later than the start point, so one entry can
                 // never serve as both.
-                var end = usage.FirstOrDefault(delegate(UsagePoint u) { return u.Time > start.Time && u.Time >= s.End.AddMinutes(-3) && u.Time <= s.End.AddMinutes(10); });
+                var end = usage.FirstOrDefault(u => u.Time > start.Time && u.Time >= s.End.AddMinutes(-3) && u.Time <= s.End.AddMinutes(10));
                 if (end == null || double.IsNaN(start.Pct) || double.IsNaN(end.Pct)) continue;
                 s.PctStart = start.Pct;
                 s.PctEnd = end.Pct;
