@@ -276,12 +276,12 @@ namespace LanmeLio.SleepDrain
             // troubleshooter record. EffectiveState 5 or more = hibernate.
             // Pairs shorter than a minute, or overlapping a session already
             // found, are skipped.
-            var starts107 = events.Where(e => !e.Troubleshooter && e.Id == 107).ToList();
+            var resumes107 = events.Where(e => !e.Troubleshooter && e.Id == 107).ToList();
             foreach (var e in starts42.Where(x => !claimed.Contains(x)))
             {
                 // This takes the first 107 strictly later than the 42, relying on the list being
                 // chronological.
-                var resume = starts107.FirstOrDefault(x => x.Time > e.Time);
+                var resume = resumes107.FirstOrDefault(x => x.Time > e.Time);
                 if (resume == null) continue;
                 if ((resume.Time - e.Time).TotalMinutes < 1) continue;
                 // The intervals overlap when each starts no later than the other ends, with both
