@@ -114,7 +114,7 @@ namespace LanmeLio.SleepDrain
             showAllSessions = false;
             SetSubtitle(useDemo ? "Demo data" : "Reading the sleep history…");
             ShowBusy(useDemo ? "Loading the demo" : "Reading the sleep history",
-                "Checking sleep, standby and hibernate of the last 14" +
+                "Checking sleep, standby and hibernate of the last " + Collector.Days +
                 " days, the battery level and what woke the PC. This takes a few seconds.");
             // The error path also calls ContentReady, so the busy state ends with the message card
             // shown.
@@ -220,7 +220,7 @@ namespace LanmeLio.SleepDrain
                 // capped at 1.
                 statDrain.Fraction = Math.Min(1, pct / 5.0);
                 // Below 1 is Normal, 1 up to under 3 is Higher, and 3 or more is High.
-                statDrain.ChipText = pct < 1 ? "Normal" : (pct < 3 ? "Higher" : "High");
+                statDrain.ChipText = pct < Analysis.Healthy ? "Normal" : (pct < Analysis.High ? "Higher" : "High");
 
                 // The overnight figure is capped at 100%; 120 shows "≈100%". Its tone follows the
                 // hourly rate, not the capped value.
@@ -332,7 +332,7 @@ namespace LanmeLio.SleepDrain
                 // The reference lines sit at 1 and 3 %/h. These are the same bounds as the drain
                 // chip and the title note, and 3 %/h is also the "heavy" bound for the battery
                 // offer.
-                chart.SetLines(new[] { new ChartLine(1, "", Palette.Green), new ChartLine(3, "", Palette.Red) });
+                chart.SetLines(new[] { new ChartLine(Analysis.Healthy, "", Palette.Green), new ChartLine(Analysis.High, "", Palette.Red) });
             }
             else
             {
@@ -546,7 +546,7 @@ namespace LanmeLio.SleepDrain
         void RenderCta(ScanResult r, Summary sum)
         {
             // The same 3 %/h that the drain chip calls High.
-            bool heavy = sum.AvgPerHour != null && sum.AvgPerHour.Value >= 3;
+            bool heavy = sum.AvgPerHour != null && sum.AvgPerHour.Value >= Analysis.High;
             string model = r.Machine != null && !string.IsNullOrEmpty(r.Machine.FriendlyModel)
                 ? r.Machine.FriendlyModel : "your laptop";
             cta.Set(heavy ? "Battery still runs out too fast?" : "Battery for " + model,
